@@ -1,0 +1,247 @@
+using Renci.SshNet;
+using Renci.SshNet.Sftp;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+
+namespace UploadApp
+{
+
+    class ConnectionManager
+    {
+        public SftpClient Client { get; private set; }
+        private string host { get; set; }
+        private int port = 22;
+        private string username { get; }
+        private PrivateKeyFile[] keyFiles { get; }
+        private long sizeToUpload;
+        private ProgressBar bar;
+
+
+        public ConnectionManager(string host, int port, string username, params PrivateKeyFile[] keyFiles)
+        {
+            this.host = host;
+            this.port = port;
+            this.username = username;
+            this.keyFiles = keyFiles;
+            Client = new SftpClient(host, port, username, keyFiles);
+        }
+
+        public string WorkingDirectory()
+        {
+            if (Client == null)
+                return null;
+            Connect();
+            return Client.WorkingDirectory;
+        }
+
+        public uint BufferSize()
+        {
+            if (Client == null)
+                return 0;
+            Connect();
+            return Client.BufferSize;
+        }
+
+        public TimeSpan OperationTimeout()
+        {
+            if (Client == null)
+                return new TimeSpan();
+            Connect();
+            return Client.OperationTimeout;
+        }
+
+        private static uint GetDirectorySize(string directoryString)
+        {
+            string[] files = Directory.GetFiles(directoryString, "*.*", System.IO.SearchOption.AllDirectories);
+            uint size = 0;
+            foreach (string item in files)
+            {
+                FileInfo info = new FileInfo(item);
+                size += Convert.ToUInt32(info.Length);
+            }
+            return size;
+        }
+
+        public void ChangeDirectory(string path)
+        {
+            if (path == null)
+                throw new ArgumentNullException("Zadaná složka neexistuje.");
+            Connect();
+            Client.ChangeDirectory(path);
+        }
+
+        public void CreateDirectory(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                throw new ArgumentException("Zadaná složka neexistuje.");
+            Connect();
+            Client.CreateDirectory(path);
+        }
+
+        public IEnumerable<SftpFile> ListDirectory(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                throw new System.ArgumentNullException("path");
+            }
+
+            Connect();
+
+            if (Exists(path))
+                return Client.ListDirectory(path);
+            else
+                return null;
+        }
+        public IAsyncResult BeginListDirectory(string path, AsyncCallback asyncCallback, Object state)
+        {
+            SftpListDirectoryAsyncResult asyncResult = new SftpListDirectoryAsyncResult(asyncCallback, state);
+            if (string.IsNullOrEmpty(path))
+            {
+                throw new System.ArgumentNullException("path");
+            }
+            Connect();
+            return Client.BeginListDirectory(path, asyncCallback, state);
+
+        }
+
+        public IEnumerable<SftpFile> EndListDirectory(IAsyncResult asyncResult)
+        {
+            return Client.EndListDirectory(asyncResult);
+        }
+
+        public bool Exists(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                throw new ArgumentException("Zadaná složka neexistuje.");
+            Connect();
+            bool exists = false;
+            try
+            {
+                Client.ChangeDirectory(path); exists = true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return exists;
+        }
+
+        public void Disconnect()
+        {
+            if (Client.IsConnected)
+            {
+                Client.Disconnect();
+            }
+        }
+
+        public bool isConnected()
+        {
+            return Client.IsConnected;
+        }
+
+        public IAsyncResult BeginUploadFile(Stream input, string path, AsyncCallback asyncCallback, object state)
+        {
+            if (input == null)
+                throw new ArgumentNullException("Zadaná složka neexistuje.");
+            if (string.IsNullOrWhiteSpace(path))
+                throw new ArgumentException("Zadaná složka neexistuje.");
+            Connect();
+            return Client.BeginUploadFile(input, path, true, asyncCallback, state);
+        }
+
+        public void EndUploadFile(IAsyncResult asyncResult)
+        {
+            Client.EndUploadFile(asyncResult);
+        }
+        public void Connect()
+        {
+            if (!Client.IsConnected)
+            {
+                Client.Connect();
+            }
+        }
+
+        public async Task UploadFileAsync(Stream input, string path, Action<ulong> uploadCallback = null)
+        {
+            await Task.Factory.FromAsync(Client.BeginUploadFile(input, path, null, null, uploadCallback), Client.EndUploadFile);
+        }
+
+        public void UploadFile(string sourcePath, string destinationPath, ProgressBar pgb)
+        {
+            bar = pgb;
+            FileInfo f = new FileInfo(sourcePath);
+            sizeToUpload = f.Length;
+            System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
+            worker.DoWork += Upload;
+            worker.RunWorkerAsync(new DataPath { SourcePath = sourcePath, DestinationPath = destinationPath });
+        }
+
+        private void Upload(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            System.ComponentModel.BackgroundWorker worker = sender as System.ComponentModel.BackgroundWorker;
+            DataPath data = e.Argument as DataPath;
+            if (string.IsNullOrWhiteSpace(data.SourcePath))
+            {
+                throw new ArgumentException("Soubor neexistuje.");
+            }
+
+            FileInfo file = new FileInfo(data.SourcePath);
+            string uploadfile = file.FullName;
+            Connect();
+            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
+            {
+                if (fileStream == null)
+                {
+                    throw new ArgumentNullException("Složka neexistuje.");
+                }
+                Client.UploadFile(fileStream, data.DestinationPath, true, Progress);
+            }
+        }
+
+        private void Progress(ulong data)
+        {
+            Action act = () => bar.Value = (int)(100 * ((double)data / (double)sizeToUpload));
+            bar.Dispatcher.Invoke(act, System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        public async Task UploadFileAsyncComplete(string path, string direction)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                throw new ArgumentException("Soubor neexistuje.");
+            }
+
+            FileInfo file = new FileInfo(path);
+            string uploadfile = file.FullName;
+            Connect();
+            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
+            {
+                if (fileStream == null)
+                {
+                    throw new ArgumentNullException("Složka neexistuje.");
+                }
+                await UploadFileAsync(fileStream, direction, null);
+            }
+        }
+        public void UploadDirectory(string path, string direction)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                throw new ArgumentException("Složka neexistuje.");
+            }
+
+            DirectoryInfo dir = new DirectoryInfo(path);
+            string uploadfile = dir.FullName;
+            Connect();
+            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
+            {
+                Client.BufferSize = GetDirectorySize(uploadfile);
+                Client.UploadFile(fileStream, direction);
+            }
+        }
+    }
+}
