@@ -56,6 +56,7 @@ namespace UploadApp
         private void FillValues()
         {
             tbxServerAddress.Text = ac.SSHServerAddress;
+            tbxPort.Text = ac.SSHPort.ToString();
             tbxStudiesRoot.Text = ac.RemoteRoot;
             tbxUsername.Text = ac.SSHUsername;
             tbxTypes.Text = getStringFromList(ac.Types);
@@ -163,12 +164,14 @@ namespace UploadApp
             if (LoginLayer.Visibility != Visibility.Visible && FirstLoginLayer.Visibility != Visibility.Visible)
             {
                 SaveValues();
+                ac.SaveSettings("config.dat");
             }
         }
 
         private void SaveValues()
         {
             ac.SSHServerAddress = tbxServerAddress.Text;
+            ac.SSHPort = int.TryParse(tbxPort.Text, out int port) ? port : (int?)null;
             ac.RemoteRoot = tbxStudiesRoot.Text;
             ac.SSHUsername = tbxUsername.Text;
             ac.Studies = getListFromString(tbxStudies.Text);
