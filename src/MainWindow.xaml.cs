@@ -219,6 +219,9 @@ namespace UploadApp
 
         private void cbxStudies_GotFocus(object sender, RoutedEventArgs e)
         {
+            // Taken on focus because the settings window replaces both lists on each save
+            cbxStudies.ItemsSource = ac.Studies;
+            cbxType.ItemsSource = ac.Types;
         }
 
         private void btnUpload_Click(object sender, RoutedEventArgs e)
@@ -303,7 +306,7 @@ namespace UploadApp
         {
             // Check the form
             if (string.IsNullOrWhiteSpace(tbxPatientID.Text) || string.IsNullOrWhiteSpace(tbxFollowUp.Text)
-                || cbxStudies.SelectedIndex == 0 || cbxType.SelectedIndex == 0)
+                || cbxStudies.SelectedIndex == -1 || cbxType.SelectedIndex == -1)
             {
                 throw new Exception("Vyplňte správně všechna pole.");
             }
