@@ -236,10 +236,14 @@ namespace UploadApp
                 if (status != StatusEnum.Connected)
                     connect();
 
-                // Check if folder exists (folders can be added to server as well) and create it if not
-                if (!manager.Exists(path))
+                // Check if each folder of the path exists (folders can be added to server as well)
+                // and create it if not, one level at a time
+                for (int i = path.IndexOf('/', 1); i > 0; i = path.IndexOf('/', i + 1))
                 {
-                    manager.CreateDirectory(path);
+                    if (!manager.Exists(path.Substring(0, i)))
+                    {
+                        manager.CreateDirectory(path.Substring(0, i));
+                    }
                 }
 
                 // Get the list of files
@@ -250,7 +254,7 @@ namespace UploadApp
                 {
                     // Used for re-use purposes when implementing progressbar
                     var localPath = file.FullName;
-                    // path always ends with a backslash from getPathFromForm, so the file name is
+                    // path always ends with a slash from getPathFromForm, so the file name is
                     // appended directly.
                     var remotePath = path + file.Name;
 
@@ -312,9 +316,9 @@ namespace UploadApp
             }
             else
             {
-                // Example: study S1, type T, patient 42 and follow-up 3 give "S1\T\42\3\".
+                // Example: study S1, type T, patient 42 and follow-up 3 give "S1/T/42/3/".
                 // RemoteRoot is put in front of this by the caller.
-                string path = $"{cbxStudies.SelectedValue}\\{cbxType.SelectedValue}\\{tbxPatientID.Text}\\{tbxFollowUp.Text}\\";
+                string path = $"{cbxStudies.SelectedValue}/{cbxType.SelectedValue}/{tbxPatientID.Text}/{tbxFollowUp.Text}/";
                 return path;
             }
         }
