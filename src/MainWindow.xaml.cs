@@ -187,20 +187,20 @@ namespace UploadApp
             StatusEnum status = StatusEnum.ConnectionNotConfigured;
             if (ac.IsConnectionSettings())
             {
-                var sshKeys = ac.SSHKeys;
-                var ip = ac.SSHServerAddress;
-                // SSHPort is cast to int because ConnectionManager takes the port as an int.
-                var port = (int)ac.SSHPort;
-                var username = ac.SSHUsername;
-
-                // Connect with all
-                manager = new ConnectionManager(ip, port, username, sshKeys);
-
                 // Ready is overwritten by Connected on success or by ConnectionError on failure,
                 // so it is only returned if Connect() changes neither.
                 status = StatusEnum.Ready;
                 try
                 {
+                    // SSHKeys throws when the key file is missing or unreadable, so it is read here
+                    var sshKeys = ac.SSHKeys;
+                    var ip = ac.SSHServerAddress;
+                    // SSHPort is cast to int because ConnectionManager takes the port as an int.
+                    var port = (int)ac.SSHPort;
+                    var username = ac.SSHUsername;
+
+                    // Connect with all
+                    manager = new ConnectionManager(ip, port, username, sshKeys);
                     manager.Connect();
                     status = StatusEnum.Connected;
                 }
