@@ -17,7 +17,6 @@ namespace UploadApp
         private int port = 22;
         private string username { get; }
         private PrivateKeyFile[] keyFiles { get; }
-        private long sizeToUpload;
         private ProgressBar bar;
 
 
@@ -170,13 +169,13 @@ namespace UploadApp
             await Task.Factory.FromAsync(Client.BeginUploadFile(input, path, null, null, uploadCallback), Client.EndUploadFile);
         }
 
-        public void UploadFile(string sourcePath, string destinationPath, ProgressBar pgb)
+        public void UploadFile(string sourcePath, string destinationPath, ProgressBar pgb, Action<Exception> uploaded)
         {
             bar = pgb;
-            FileInfo f = new FileInfo(sourcePath);
-            sizeToUpload = f.Length;
             System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
             worker.DoWork += Upload;
+            // Raised on the caller's thread when the upload has ended, with its error if it failed
+            worker.RunWorkerCompleted += (sender, e) => uploaded(e.Error);
             worker.RunWorkerAsync(new DataPath { SourcePath = sourcePath, DestinationPath = destinationPath });
         }
 
@@ -192,17 +191,25 @@ namespace UploadApp
             FileInfo file = new FileInfo(data.SourcePath);
             string uploadfile = file.FullName;
             Connect();
-            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
+            // A folder from the list is uploaded with all it holds
+            if (Directory.Exists(uploadfile))
+            {
+                UploadDirectory(uploadfile, data.DestinationPath);
+                return;
+            }
+            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open, FileAccess.Read))
             {
                 if (fileStream == null)
                 {
                     throw new ArgumentNullException("Složka neexistuje.");
                 }
-                Client.UploadFile(fileStream, data.DestinationPath, true, Progress);
+                // Each upload scales the bar to its own file, as several uploads run at once
+                long size = fileStream.Length;
+                Client.UploadFile(fileStream, data.DestinationPath, true, sent => Progress(sent, size));
             }
         }
 
-        private void Progress(ulong data)
+        private void Progress(ulong data, long sizeToUpload)
         {
             Action act = () => bar.Value = (int)(100 * ((double)data / (double)sizeToUpload));
             bar.Dispatcher.Invoke(act, System.Windows.Threading.DispatcherPriority.Background);
@@ -218,7 +225,7 @@ namespace UploadApp
             FileInfo file = new FileInfo(path);
             string uploadfile = file.FullName;
             Connect();
-            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
+            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open, FileAccess.Read))
             {
                 if (fileStream == null)
                 {
@@ -237,11 +244,16 @@ namespace UploadApp
             DirectoryInfo dir = new DirectoryInfo(path);
             string uploadfile = dir.FullName;
             Connect();
-            using (FileStream fileStream = new FileStream(uploadfile, FileMode.Open))
-            {
-                Client.BufferSize = GetDirectorySize(uploadfile);
-                Client.UploadFile(fileStream, direction);
-            }
+            // Each file and subfolder goes into the remote folder of the same name
+            if (!Exists(direction))
+                CreateDirectory(direction);
+            foreach (FileInfo file in dir.GetFiles())
+                using (FileStream fileStream = file.OpenRead())
+                {
+                    Client.UploadFile(fileStream, direction + "/" + file.Name);
+                }
+            foreach (DirectoryInfo sub in dir.GetDirectories())
+                UploadDirectory(sub.FullName, direction + "/" + sub.Name);
         }
     }
 }

@@ -231,10 +231,9 @@ namespace UploadApp
                 // getPathFromForm throws when the form is incomplete, so that check happens before
                 // any connection or server call, and the outer catch shows its message.
                 string path = ac.RemoteRoot + getPathFromForm();
-                // The return value of connect() is not stored here, so status stays as it was and
-                // a later click will call connect() again.
+                // The status is kept, so a later click connects again only if this one failed
                 if (status != StatusEnum.Connected)
-                    connect();
+                    status = connect();
 
                 // Check if each folder of the path exists (folders can be added to server as well)
                 // and create it if not, one level at a time
@@ -292,16 +291,23 @@ namespace UploadApp
                         else
                             continue;
                     }
-                    manager.UploadFile(localPath, remotePath, pgbUpload);
-                    // Only files that were uploaded leave the list; skipped files stay so they can
-                    // be retried.
+                    // A file whose upload fails comes back to the list with its error shown
+                    manager.UploadFile(localPath, remotePath, pgbUpload, error =>
+                    {
+                        if (error != null)
+                        {
+                            FilesToAdd.Add(file);
+                            MessageBox.Show(error.Message, "Upozornění", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        }
+                    });
+                    // Files being uploaded leave the list; skipped files stay so they can be retried.
                     FilesToAdd.Remove(file);
                 }
             }
             catch (Exception ex)
             {
-                // The first exception ends the whole batch. Files already uploaded have been
-                // removed from the list, and the rest stay in it.
+                // The first exception ends the whole batch. Files whose upload has started have
+                // left the list, and the rest stay in it.
                 var msgResult = MessageBox.Show(ex.Message, "Upozornění", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
@@ -343,9 +349,8 @@ namespace UploadApp
             string salt = ac.RWPwdSalt;
             string hash = ac.RWPwdHash;
             string saltedPwdHash = CreatePasswordHash(pwd, salt);
-            // An ordinal-insensitive culture comparison is not used here; string.Compare with
-            // default arguments is culture-sensitive and case-sensitive.
-            return (string.Compare(hash, saltedPwdHash) == 0);
+            // Compared ordinally, as a culture comparison may ignore some of the hash's characters
+            return (string.CompareOrdinal(hash, saltedPwdHash) == 0);
         }
     }
 

@@ -71,7 +71,7 @@ namespace UploadApp
                     throw new Exception("Zadaný soubor s klíčem neexistuje");
 
                 decrypt(s.SSHKeyFilePath);
-                using (Stream keyStream = File.Open(s.SSHKeyFilePath, FileMode.Open))
+                using (Stream keyStream = File.OpenRead(s.SSHKeyFilePath))
                 {
                     PrivateKeyFile[] files = new PrivateKeyFile[1];
                     files[0] = new PrivateKeyFile(keyStream);
@@ -114,7 +114,7 @@ namespace UploadApp
         public void LoadSettings(string settingsPath)
         {
             decrypt(settingsPath);
-            using (Stream stream = File.Open(settingsPath, FileMode.Open))
+            using (Stream stream = File.OpenRead(settingsPath))
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bin = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 s = (UploadAppSettings)bin.Deserialize(stream);
@@ -128,7 +128,7 @@ namespace UploadApp
         {
             s.Studies = Studies;
             s.Types = Types;
-            using (Stream stream = File.Open(settingsPath, FileMode.OpenOrCreate))
+            using (Stream stream = File.Open(settingsPath, FileMode.Create))
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bin = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 bin.Serialize(stream, s);

@@ -114,7 +114,7 @@ namespace UploadApp
             string salt = ac.AdminPwdSalt;
             string savedHash = ac.AdminPwdHash;
             string loginHash = CreatePasswordHash(pwd, salt);
-            return string.Compare(savedHash, loginHash) == 0;
+            return string.CompareOrdinal(savedHash, loginHash) == 0;
         }
 
         private void btnSetRWPwd_Click(object sender, RoutedEventArgs e)

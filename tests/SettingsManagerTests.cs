@@ -46,7 +46,9 @@ namespace UploadApp.Tests
             saved.SaveSettings(path);
 
             var loaded = new SettingsManager();
-            loaded.LoadSettings(path);
+            // config.dat held open by another reader still loads
+            using (File.OpenRead(path))
+                loaded.LoadSettings(path);
 
             Assert.Equal("127.0.0.1", loaded.SSHServerAddress);
             Assert.Equal(2222, loaded.SSHPort);
@@ -97,6 +99,9 @@ namespace UploadApp.Tests
 
             var m = new SettingsManager { SSHKeyFilePath = key };
             Assert.Single(m.SSHKeys);
+            // A key held open by another reader is read as well
+            using (File.OpenRead(key))
+                Assert.Single(m.SSHKeys);
         }
     }
 }
