@@ -215,7 +215,7 @@ namespace UploadApp
             bar.Dispatcher.Invoke(act, System.Windows.Threading.DispatcherPriority.Background);
         }
 
-        public async Task UploadFileAsyncComplete(string path, string direction)
+        public async Task UploadFileAsyncComplete(string path, string destinationPath)
         {
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -231,10 +231,10 @@ namespace UploadApp
                 {
                     throw new ArgumentNullException("Složka neexistuje.");
                 }
-                await UploadFileAsync(fileStream, direction, null);
+                await UploadFileAsync(fileStream, destinationPath, null);
             }
         }
-        public void UploadDirectory(string path, string direction)
+        public void UploadDirectory(string path, string destinationPath)
         {
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -245,15 +245,15 @@ namespace UploadApp
             string uploadfile = dir.FullName;
             Connect();
             // Each file and subfolder goes into the remote folder of the same name
-            if (!Exists(direction))
-                CreateDirectory(direction);
+            if (!Exists(destinationPath))
+                CreateDirectory(destinationPath);
             foreach (FileInfo file in dir.GetFiles())
                 using (FileStream fileStream = file.OpenRead())
                 {
-                    Client.UploadFile(fileStream, direction + "/" + file.Name);
+                    Client.UploadFile(fileStream, destinationPath + "/" + file.Name);
                 }
             foreach (DirectoryInfo sub in dir.GetDirectories())
-                UploadDirectory(sub.FullName, direction + "/" + sub.Name);
+                UploadDirectory(sub.FullName, destinationPath + "/" + sub.Name);
         }
     }
 }
