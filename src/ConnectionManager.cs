@@ -97,7 +97,6 @@ namespace UploadApp
         }
         public IAsyncResult BeginListDirectory(string path, AsyncCallback asyncCallback, Object state)
         {
-            SftpListDirectoryAsyncResult asyncResult = new SftpListDirectoryAsyncResult(asyncCallback, state);
             if (string.IsNullOrEmpty(path))
             {
                 throw new System.ArgumentNullException("path");
@@ -117,16 +116,15 @@ namespace UploadApp
             if (string.IsNullOrWhiteSpace(path))
                 throw new ArgumentException("Zadaná složka neexistuje.");
             Connect();
-            bool exists = false;
             try
             {
-                Client.ChangeDirectory(path); exists = true;
+                Client.ChangeDirectory(path);
+                return true;
             }
             catch (Exception)
             {
                 return false;
             }
-            return exists;
         }
 
         public void Disconnect()
@@ -181,7 +179,6 @@ namespace UploadApp
 
         private void Upload(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            System.ComponentModel.BackgroundWorker worker = sender as System.ComponentModel.BackgroundWorker;
             DataPath data = e.Argument as DataPath;
             if (string.IsNullOrWhiteSpace(data.SourcePath))
             {
@@ -211,7 +208,7 @@ namespace UploadApp
 
         private void Progress(ulong data, long sizeToUpload)
         {
-            Action act = () => bar.Value = (int)(100 * ((double)data / (double)sizeToUpload));
+            Action act = () => bar.Value = (int)(100 * ((double)data / sizeToUpload));
             bar.Dispatcher.Invoke(act, System.Windows.Threading.DispatcherPriority.Background);
         }
 
@@ -242,7 +239,6 @@ namespace UploadApp
             }
 
             DirectoryInfo dir = new DirectoryInfo(path);
-            string uploadfile = dir.FullName;
             Connect();
             // Each file and subfolder goes into the remote folder of the same name
             if (!Exists(destinationPath))

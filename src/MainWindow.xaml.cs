@@ -209,7 +209,7 @@ namespace UploadApp
                     // A failed connection is reported to the user and returned as a status; the
                     // exception is not rethrown, so the window still opens.
                     status = StatusEnum.ConnectionError;
-                    var msgResult = MessageBox.Show(e.Message, "Chyba připojení", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(e.Message, "Chyba připojení", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             return status;
@@ -308,7 +308,7 @@ namespace UploadApp
             {
                 // The first exception ends the whole batch. Files whose upload has started have
                 // left the list, and the rest stay in it.
-                var msgResult = MessageBox.Show(ex.Message, "Upozornění", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show(ex.Message, "Upozornění", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
 
