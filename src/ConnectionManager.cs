@@ -53,18 +53,6 @@ namespace UploadApp
             return Client.OperationTimeout;
         }
 
-        private static uint GetDirectorySize(string directoryString)
-        {
-            string[] files = Directory.GetFiles(directoryString, "*.*", System.IO.SearchOption.AllDirectories);
-            uint size = 0;
-            foreach (string item in files)
-            {
-                FileInfo info = new FileInfo(item);
-                size += Convert.ToUInt32(info.Length);
-            }
-            return size;
-        }
-
         public void ChangeDirectory(string path)
         {
             if (path == null)
